@@ -1,0 +1,8 @@
+namespace TrackingCookieCleaner.Models;
+
+public enum RiskLevel
+{
+    Low,
+    Medium,
+    High,
+}

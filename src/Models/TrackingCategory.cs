@@ -1,0 +1,9 @@
+namespace TrackingCookieCleaner.Models;
+
+public enum TrackingCategory
+{
+    Unknown,
+    Advertising,
+    Analytics,
+    Social,
+}
