@@ -273,9 +273,11 @@ public static class BrowserCookieReader
             if (!Directory.Exists(path)) continue;
             try
             {
-                // Every subfolder holding cookies.sqlite counts as a profile; for Tor Browser the
-                // listed path is itself a profile, so its subfolders are searched instead. Errors
+                // Every subfolder holding cookies.sqlite counts as a profile, and so does a listed
+                // folder that holds it itself, as Tor Browser's profile.default does. Errors
                 // listing a folder skip that browser silently.
+                if (File.Exists(Path.Combine(path, "cookies.sqlite")))
+                    results.Add((name, path));
                 foreach (var dir in Directory.GetDirectories(path))
                 {
                     var cookiesFile = Path.Combine(dir, "cookies.sqlite");
@@ -477,7 +479,8 @@ public static class BrowserCookieReader
 
                 // All deletes for one database run in a single transaction, so an exception part
                 // way through rolls back every delete in that file and the whole group is counted
-                // as failed.
+                // as failed. Its deletes count as removed only once the transaction has committed.
+                int groupRemoved = 0;
                 using var tx = await conn.BeginTransactionAsync(ct);
                 foreach (var c in cookies)
                 {
@@ -499,15 +502,15 @@ public static class BrowserCookieReader
                     // A row count of zero is neither removed nor failed, so Removed + Failed can
                     // be less than the number of cookies passed in.
                     if (await delCmd.ExecuteNonQueryAsync(ct) > 0)
-                        removed++;
+                        groupRemoved++;
                 }
                 await tx.CommitAsync(ct);
+                removed += groupRemoved;
             }
             catch
             {
                 // The whole group counts as failed, including any deletes that had already run,
-                // since the transaction is not committed; removed may already include some of
-                // them.
+                // since the transaction is not committed; none of them is counted in removed.
                 failed += cookies.Count;
             }
         }
@@ -556,7 +559,7 @@ public static class BrowserCookieReader
     {
         // Zero or negative means no expiry. A value too large for DateTime makes AddMicroseconds
         // throw, which is caught and also yields null. Example: 13,000,000,000,000,000 µs is about
-        // 412 years after 1601, early 2012.
+        // 412 years after 1601, mid-December 2012.
         if (microseconds <= 0) return null;
         try
         {

@@ -159,4 +159,35 @@ public sealed class BrowserCookieReaderTests : IDisposable
         Assert.Equal((TrackingCategory.Unknown, RiskLevel.Low, (string?)null), (byName.Category, byName.Risk, byName.TrackerOrganization));
         Assert.Equal("Google", Assert.Single(cookies, c => c.Domain == "stats.g.DoubleClick.net").TrackerOrganization);
     }
+
+    [Fact]
+    public async Task Scan_ReadsTorProfileThatIsTheListedFolderItself()
+    {
+        CreateDb(Path.Combine(Data, @"Tor Browser\Browser\TorBrowser\Data\Browser\profile.default", "cookies.sqlite"),
+            "moz_cookies", FirefoxColumns, (".scorecardresearch.com", "UID", 0));
+
+        var (cookies, _) = await ScanAsync();
+
+        var cookie = Assert.Single(cookies);
+        Assert.Equal(("Tor Browser", "scorecardresearch.com"), (cookie.Browser, cookie.Domain));
+    }
+
+    [Fact]
+    public async Task Remove_CountsRolledBackGroupAsFailedOnly()
+    {
+        CreateDb(ChromeDb, "cookies", ChromiumColumns, (".doubleclick.net", "IDE", 0), ("doubleclick.net", "DSID", 0));
+        using (var conn = new SqliteConnection($"Data Source={ChromeDb};Pooling=False"))
+        {
+            conn.Open();
+            var trigger = conn.CreateCommand();
+            trigger.CommandText = "CREATE TRIGGER keep_dsid BEFORE DELETE ON cookies WHEN old.name = 'DSID' BEGIN SELECT RAISE(ABORT, 'locked'); END";
+            trigger.ExecuteNonQuery();
+        }
+        var (cookies, _) = await ScanAsync();
+
+        var (removed, failed) = await BrowserCookieReader.RemoveCookiesAsync(cookies);
+
+        Assert.Equal((0, 2), (removed, failed));
+        Assert.Equal(new[] { "DSID", "IDE" }, Names(ChromeDb, "cookies"));
+    }
 }
