@@ -69,7 +69,7 @@ public static class TrackingDatabase
     /// </summary>
     public static (bool IsMatch, TrackingCategory Category, RiskLevel Risk, string? Organization) CheckDomain(string domain)
     {
-        var candidate = domain.TrimStart('.');
+        var candidate = domain;
         while (candidate.Length > 0)
         {
             if (TrackerDomains.TryGetValue(candidate, out var entry))
