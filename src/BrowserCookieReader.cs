@@ -323,7 +323,7 @@ public static class BrowserCookieReader
         // SourceFile below stays dbPath even when the copy is read, so later deletes reach the
         // browser's real database.
         var dbToRead = tempPath ?? dbPath;
-        var connStr = $"Data Source={dbToRead};Mode=ReadOnly;";
+        var connStr = $"Data Source={dbToRead};Mode=ReadOnly;Pooling=False;";
 
         try
         {
@@ -390,7 +390,7 @@ public static class BrowserCookieReader
             // file.
             File.Copy(dbPath, tempPath, overwrite: true);
             var cookies = new List<CookieInfo>();
-            var connStr = $"Data Source={tempPath};Mode=ReadOnly;";
+            var connStr = $"Data Source={tempPath};Mode=ReadOnly;Pooling=False;";
 
             using var conn = new SqliteConnection(connStr);
             await conn.OpenAsync(ct);
@@ -463,7 +463,7 @@ public static class BrowserCookieReader
                 // Opens the live database read-write, not a temp copy, because the deletes must
                 // reach the browser's own file; if the browser holds a lock the open or the
                 // deletes throw and the group lands in the catch.
-                using var conn = new SqliteConnection($"Data Source={dbPath}");
+                using var conn = new SqliteConnection($"Data Source={dbPath};Pooling=False");
                 await conn.OpenAsync(ct);
 
                 var table = "cookies";

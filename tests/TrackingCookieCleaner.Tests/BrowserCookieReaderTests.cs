@@ -111,6 +111,8 @@ public sealed class BrowserCookieReaderTests : IDisposable
         Assert.Equal((2, 0), (removed, failed));
         Assert.Equal(new[] { "session" }, Names(ChromeDb, "cookies"));
         Assert.Equal(new[] { "lang" }, Names(FirefoxDb, "moz_cookies"));
+        // Neither the live databases nor the scan's temp copies stay open once the calls return.
+        Assert.DoesNotContain(Directory.GetFiles("/proc/self/fd"), fd => new FileInfo(fd).LinkTarget?.StartsWith(Path.GetTempPath() + "tcc_") == true);
     }
 
     [Fact]
