@@ -28,7 +28,6 @@ public sealed class BrowserCookieReaderTests : IDisposable
     {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", _oldData);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _oldConfig);
-        SqliteConnection.ClearAllPools();
         Directory.Delete(_root, recursive: true);
     }
 
