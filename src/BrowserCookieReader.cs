@@ -20,7 +20,7 @@ public static class BrowserCookieReader
         var allCookies = new List<CookieInfo>();
 
         // ---- Collect every browser profile with a cookies database ----
-        var chromiumProfiles = GetAllBrowserProfiles();
+        var chromiumProfiles = GetChromiumProfiles();
         var firefoxProfiles = GetFirefoxProfiles();
 
         // ---- Report detection debug info ----
@@ -106,7 +106,7 @@ public static class BrowserCookieReader
     //  Profile discovery
     // =====================================================================
 
-    private static List<(string Browser, string Profile, string DbPath)> GetAllBrowserProfiles()
+    private static List<(string Browser, string Profile, string DbPath)> GetChromiumProfiles()
     {
         var results = new List<(string Browser, string Profile, string DbPath)>();
         var localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
