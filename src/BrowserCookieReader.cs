@@ -76,19 +76,19 @@ public static class BrowserCookieReader
         }
 
         // ---- Firefox / LibreWolf / Pale Moon / Waterfox / Tor ----
-        foreach (var (profileName, profilePath) in firefoxProfiles)
+        foreach (var (browserName, profilePath) in firefoxProfiles)
         {
             if (ct.IsCancellationRequested) break;
-            progress?.Invoke($"Scanning " + profileName + "…", ++step, totalSteps);
+            progress?.Invoke($"Scanning " + browserName + "…", ++step, totalSteps);
             try
             {
-                var cookies = await ReadFirefoxCookiesAsync(profileName, profilePath, ct);
-                progress?.Invoke($"{profileName}: {cookies.Count} raw cookies read", step, totalSteps);
+                var cookies = await ReadFirefoxCookiesAsync(browserName, profilePath, ct);
+                progress?.Invoke($"{browserName}: {cookies.Count} raw cookies read", step, totalSteps);
                 allCookies.AddRange(cookies);
             }
             catch (Exception ex)
             {
-                progress?.Invoke($"✕ " + profileName + ": " + (ex.Message.Length > 60 ? ex.Message[..60] + "…" : ex.Message), step, totalSteps);
+                progress?.Invoke($"✕ " + browserName + ": " + (ex.Message.Length > 60 ? ex.Message[..60] + "…" : ex.Message), step, totalSteps);
             }
         }
 
@@ -240,7 +240,7 @@ public static class BrowserCookieReader
         return results;
     }
 
-    private static List<(string Profile, string Path)> GetFirefoxProfiles()
+    private static List<(string Browser, string Path)> GetFirefoxProfiles()
     {
         var results = new List<(string, string)>();
         var roamingAppData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
