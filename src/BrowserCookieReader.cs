@@ -38,7 +38,7 @@ public static class BrowserCookieReader
                         $"Roaming: \"{appData}\"\n\n" +
                         $"Chrome User Data exists: {Directory.Exists(chromeUserData)}\n" +
                         $"Chrome Default profile: {Directory.Exists(chromeDefault)}\n" +
-                        $"Cookie files:\n" +
+                        "Cookie files:\n" +
                         $"  Cookies: {File.Exists(Path.Combine(chromeDefault, "Cookies"))}\n" +
                         $"  Network\\Cookies: {File.Exists(Path.Combine(chromeDefault, "Network", "Cookies"))}\n\n" +
                         $"Edge User Data exists: {Directory.Exists(Path.Combine(localAppData, @"Microsoft\Edge\User Data"))}";
@@ -79,7 +79,7 @@ public static class BrowserCookieReader
         foreach (var (browserName, profilePath) in firefoxProfiles)
         {
             if (ct.IsCancellationRequested) break;
-            progress?.Invoke($"Scanning " + browserName + "…", ++step, totalSteps);
+            progress?.Invoke("Scanning " + browserName + "…", ++step, totalSteps);
             try
             {
                 var cookies = await ReadFirefoxCookiesAsync(browserName, profilePath, ct);
@@ -88,7 +88,7 @@ public static class BrowserCookieReader
             }
             catch (Exception ex)
             {
-                progress?.Invoke($"✕ " + browserName + ": " + (ex.Message.Length > 60 ? ex.Message[..60] + "…" : ex.Message), step, totalSteps);
+                progress?.Invoke("✕ " + browserName + ": " + (ex.Message.Length > 60 ? ex.Message[..60] + "…" : ex.Message), step, totalSteps);
             }
         }
 
