@@ -351,13 +351,12 @@ public static class BrowserCookieReader
                 // "example.com" compare alike in the tracker lookup; RemoveCookiesAsync adds it
                 // back.
                 var host = reader.GetString(0).TrimStart('.');
-                var name = reader.GetString(1);
                 cookies.Add(new CookieInfo
                 {
                     Browser = browser,
                     BrowserProfile = profile,
                     Domain = host,
-                    Name = name,
+                    Name = reader.GetString(1),
                     Path = reader.IsDBNull(2) ? "/" : reader.GetString(2),
                     ExpiresUtc = ParseChromiumTime(reader.IsDBNull(3) ? 0 : reader.GetInt64(3)),
                     IsSecure = !reader.IsDBNull(4) && reader.GetInt32(4) == 1,
